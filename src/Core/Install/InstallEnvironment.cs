@@ -59,11 +59,11 @@ namespace SuiteSetup.Core.Install
         public bool ElevatedProcess { get; init; } = Elevation.IsElevated;
 
         /// <summary>L'utente che sta facendo l'installazione.</summary>
-        public SecurityIdentifier? CurrentUser { get; init; } = CurrentUserSid();
+        public SecurityIdentifier? CurrentUser { get => _currentUser ??= CurrentUserSid(); init => _currentUser = value; }
+        private SecurityIdentifier? _currentUser;
 
         /// <summary>
-        /// Runs once per instance, when the object is built, unless an initializer sets
-        /// CurrentUser.
+        /// Runs on the first read of CurrentUser, unless an initializer set it.
         /// </summary>
         private static SecurityIdentifier? CurrentUserSid()
         {

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -24,6 +25,38 @@ namespace SuiteSetup.Core.Install
 
             @"^(CON|PRN|AUX|NUL|COM[1-9]|LPT[1-9])(\..*)?$",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+
+        /// <summary>
+        /// Null se la cartella si può usare, altrimenti la chiave path.err.* del perché. normalized è il
+        /// percorso completo senza separatore finale.
+        /// </summary>
+        public static string? Validate(string? path, out string normalized)
+        {
+            normalized = string.Empty;
+            if (string.IsNullOrWhiteSpace(path)) return "path.err.empty";
+
+            // Unità, ':' e '\'; dove i percorsi non hanno unità (Mono su Linux), '/'.
+            var drive = path!.Length >= 3 && IsAsciiLetter(path[0]) && path[1] == ':' && path[2] == '\\';
+            var unix = Path.DirectorySeparatorChar == '/' && path[0] == '/' && !path.StartsWith("//", StringComparison.Ordinal);
+            if (!drive && !unix) return "path.err.notAbsolute";
+            if (path.Length > MaxLength) return "path.err.tooLong";
+
+            var trimmed = path.TrimEnd('\\', '/');
+            var rest = trimmed.Substring(Math.Min(trimmed.Length, drive ? 3 : 1));
+            if (rest.Length == 0) return "path.err.root";
+
+            foreach (var part in rest.Split('\\', '/'))
+            {
+                if (part.Length == 0 || part.EndsWith(".", StringComparison.Ordinal) || part.EndsWith(" ", StringComparison.Ordinal)
+                    || part.Any(c => c < 32 || "\"<>|:*?".IndexOf(c) >= 0) || ReservedName.IsMatch(part))
+                {
+                    return "path.err.invalidName";
+                }
+            }
+
+            normalized = Normalize(trimmed);
+            return null;
+        }
 
         /// <summary>True se path è folder o è dentro folder.</summary>
         public static bool IsInsideOrEqual(string path, string folder)

@@ -11,7 +11,7 @@ public sealed record InstalledComponent(string Id, string Version)
 /// </summary>
 public IReadOnlyList<string> Files { get; init; }
 }
-public sealed class InstalledSuite
+public sealed record InstalledSuite
 {
 /// <summary>
 /// The lookup ignores case; if two components share an Id, the first one in Components wins.

@@ -82,7 +82,7 @@ new(Id: "diagnostica", DisplayName: "MasterGateway Diagnostica", FolderName: "Da
         All.FirstOrDefault(p => string.Equals(p.Id, id?.Trim(), StringComparison.OrdinalIgnoreCase));
 
     /// Añade los productos acompañantes que falten de los productos elegidos.
-    public static List<string> WithCompanions(IEnumerable<string> ids, Func<SuiteProduct, bool> available)
+    public static List<string> WithCompanions(this IEnumerable<string> ids, Func<SuiteProduct, bool> available)
     {
         // A copy keeps the caller's order and any duplicates; companions are only ever appended at
         // the end.

@@ -123,7 +123,7 @@ namespace SuiteSetup.Core.Packaging
                 return new PackChunk(offset, (int)compressed.Length, chunk.Length, ChunkMethod.Deflate, hash);
             }
             data.Write(chunk, 0, chunk.Length);
-            return new PackChunk(offset, chunk.Length, chunk.Length, ChunkMethod.None, hash);
+            return new PackChunk(offset, chunk.Length, chunk.Length, ChunkMethod.Stored, hash);
         }
 
         private static byte[] BuildManifest(string suiteVersion, IReadOnlyList<PackChunk> chunks,

@@ -1,0 +1,56 @@
+using System;
+using System.IO;
+using SuiteSetup.Core.Packaging;
+
+namespace SuiteSetup.Core.Install
+{
+    /// <summary>Il programma di installazione senza pacchetto: i primi Length byte di File.</summary>
+    public sealed record UninstallerSource(string File, long Length)
+    {
+        public void CopyTo(Stream destination)
+        {
+            using var input = new FileStream(File, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete);
+            PayloadLocator.CopyRange(input, 0, Length, destination);
+        }
+    }
+
+    /// <summary>Il pacchetto dei prodotti: accodato all'eseguibile, o in un file a parte (--payload).</summary>
+    public sealed class SetupPackage : IDisposable
+    {
+        private SetupPackage(PackReader? pack, UninstallerSource uninstaller)
+        {
+            Pack = pack;
+            Uninstaller = uninstaller;
+        }
+
+        /// <summary>Null se non c'è pacchetto (l'Uninstall.exe installato): si può solo disinstallare.</summary>
+        public PackReader? Pack { get; }
+
+        /// <summary>Quello che il motore scrive come Uninstall.exe.</summary>
+        public UninstallerSource Uninstaller { get; }
+
+        /// <summary>Un pacchetto danneggiato dà PackCorruptException.</summary>
+        public static SetupPackage Open(string setupExe, string? payloadFile)
+        {
+            var location = PayloadLocator.Locate(setupExe);
+            var uninstaller = new UninstallerSource(setupExe, location?.SetupLength ?? new FileInfo(setupExe).Length);
+            if (payloadFile != null)
+                return new SetupPackage(PackReader.Open(payloadFile), uninstaller);
+            if (location == null)
+                return new SetupPackage(null, uninstaller);
+
+            var stream = new FileStream(setupExe, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete, 64 * 1024);
+            try
+            {
+                return new SetupPackage(PackReader.Open(stream, location.PayloadOffset, location.PayloadLength, ownsStream: true), uninstaller);
+            }
+            catch
+            {
+                stream.Dispose();
+                throw;
+            }
+        }
+
+        public void Dispose() => Pack?.Dispose();
+    }
+}
