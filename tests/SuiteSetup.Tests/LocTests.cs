@@ -60,14 +60,15 @@ namespace SuiteSetup.Tests
         }
 
         [Theory]
-        [InlineData("en", "1.5 MB", "999 B")]
-        [InlineData("de", "1,5 MB", "999 B")]
-        [InlineData("fr", "1,5 MB", "999 B")]
-        public void FormatsInTheLanguagesCulture(string code, string mb, string bytes)
+        [InlineData("en", "1.5 MB")]
+        [InlineData("de", "1,5 MB")]
+        [InlineData("fr", "1,5 MB")]
+        [InlineData("es", "1,5 MB")]
+        public void FormatsInTheLanguagesCulture(string code, string mb)
         {
             Loc.SetLanguage(code);
             Assert.Equal(mb, Loc.FormatSize(1536 * 1024));
-            Assert.Equal(bytes, Loc.FormatSize(999));
+            Assert.Equal("999 B", Loc.FormatSize(999));
             Assert.Contains(mb.Replace(" MB", ""), Loc.F("err.unexpected", 1.5));
         }
 
