@@ -121,30 +121,13 @@ namespace SuiteSetup.App.Mvvm
             {
                 Description = title,
                 ShowNewFolderButton = true,
-                SelectedPath = ExistingFolder(initial) ?? string.Empty
+                SelectedPath = InstallPaths.NearestExistingFolder(initial) ?? string.Empty
             };
 
             var result = owner != null
                 ? dialog.ShowDialog(new OwnerWindow(new WindowInteropHelper(owner).Handle))
                 : dialog.ShowDialog();
             return result == System.Windows.Forms.DialogResult.OK ? dialog.SelectedPath : null;
-        }
-
-        /// <summary>La cartella stessa o il primo antenato esistente; null se non ce n'è.</summary>
-        private static string? ExistingFolder(string path)
-        {
-            try
-            {
-                string? folder = string.IsNullOrWhiteSpace(path) ? null : Path.GetFullPath(path);
-                while (folder != null && !Directory.Exists(folder))
-                    folder = Path.GetDirectoryName(folder);
-                return folder;
-            }
-            catch (Exception ex) when (ex is ArgumentException or NotSupportedException or IOException
-                                           or System.Security.SecurityException)
-            {
-                return null;   // percorso non valido: il dialogo parte dalla radice
-            }
         }
 
         /// <summary>Una finestra WPF come proprietaria di un dialogo WinForms.</summary>

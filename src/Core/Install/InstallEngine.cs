@@ -95,7 +95,7 @@ namespace SuiteSetup.Core.Install
 
             // 3. Estrazione accanto ai file, come <nome>.new; un errore o un annullamento lascia tutto com'era.
             var names = selection.ToDictionary(p => p.Id, _ => new List<string>());
-            var staged = Extract(dir, selection, names, progress, cancellation);
+            var staged = Extract(dir, selection, required, names, progress, cancellation);
 
             // 4. Da qui non si annulla più.
             Report(progress, 0.92, Loc.T("progress.finishing"));
@@ -237,12 +237,11 @@ namespace SuiteSetup.Core.Install
         }
 
         /// <summary>I file estratti come .new (il loro percorso finale), Uninstall.exe per ultimo.</summary>
-        private List<string> Extract(string dir, IReadOnlyList<SuiteProduct> selection, Dictionary<string, List<string>> names,
+        private List<string> Extract(string dir, IReadOnlyList<SuiteProduct> selection, double total, Dictionary<string, List<string>> names,
             IProgress<InstallProgress>? progress, CancellationToken cancellation)
         {
             var created = new List<string>();
             var staged = new List<string>();
-            var total = (double)RequiredBytes(selection);
             long done = 0;
             try
             {
@@ -323,11 +322,7 @@ namespace SuiteSetup.Core.Install
             var folder = Path.Combine(installed.Directory, product.FolderName);
             foreach (var file in installed.Find(product.Id)?.Files ?? product.RequiredFiles)
                 DeleteFile(Path.Combine(folder, file), tally.Warnings);
-            foreach (var name in product.AllNames)
-            {
-                DeleteFile(Path.Combine(_env.StartMenuFolder(installed.Scope), name + ".lnk"), tally.Warnings);
-                DeleteFile(Path.Combine(_env.Desktop(installed.Scope), name + ".lnk"), tally.Warnings);
-            }
+            DeleteShortcuts(installed.Scope, product.AllNames, tally.Warnings);
 
             if (product.AddFolderToPath)
                 EditPath(installed.Scope, [], [folder]);
@@ -378,11 +373,7 @@ namespace SuiteSetup.Core.Install
 
             foreach (var product in products)
             {
-                foreach (var name in product.AllNames.Where(n => n != product.ShortcutName))
-                {
-                    DeleteFile(Path.Combine(menu, name + ".lnk"), warnings);
-                    DeleteFile(Path.Combine(desktop, name + ".lnk"), warnings);
-                }
+                DeleteShortcuts(suite.Scope, product.AllNames.Where(n => n != product.ShortcutName), warnings);
 
                 var exe = Path.Combine(suite.Directory, product.FolderName, product.ExeName);
                 foreach (var (folder, wanted) in new[] { (menu, suite.StartMenuShortcuts), (desktop, suite.DesktopShortcuts) })
@@ -400,6 +391,16 @@ namespace SuiteSetup.Core.Install
             }
 
             DeleteEmptyFolder(menu, warnings);
+        }
+
+        /// <summary>I collegamenti con quei nomi nel menu Start e sulla scrivania dell'ambito.</summary>
+        private void DeleteShortcuts(InstallScope scope, IEnumerable<string> names, List<string> warnings)
+        {
+            foreach (var name in names)
+            {
+                DeleteFile(Path.Combine(_env.StartMenuFolder(scope), name + ".lnk"), warnings);
+                DeleteFile(Path.Combine(_env.Desktop(scope), name + ".lnk"), warnings);
+            }
         }
 
         /// <summary>Aggiunge e toglie cartelle dal valore Path dell'ambito, letto senza espandere.</summary>

@@ -32,17 +32,17 @@ namespace SuiteSetup.Core.Install
         /// <summary>Un pacchetto danneggiato dà PackCorruptException.</summary>
         public static SetupPackage Open(string setupExe, string? payloadFile)
         {
-            var location = PayloadLocator.Locate(setupExe);
-            var uninstaller = new UninstallerSource(setupExe, location?.SetupLength ?? new FileInfo(setupExe).Length);
-            if (payloadFile != null)
-                return new SetupPackage(PackReader.Open(payloadFile), uninstaller);
-            if (location == null)
-                return new SetupPackage(null, uninstaller);
-
             var stream = new FileStream(setupExe, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete, 64 * 1024);
             try
             {
-                return new SetupPackage(PackReader.Open(stream, location.PayloadOffset, location.PayloadLength, ownsStream: true), uninstaller);
+                var location = PayloadLocator.Locate(stream);
+                var uninstaller = new UninstallerSource(setupExe, location?.SetupLength ?? stream.Length);
+                if (payloadFile == null && location != null)
+                    return new SetupPackage(PackReader.Open(stream, location.PayloadOffset, location.PayloadLength, ownsStream: true), uninstaller);
+
+                // Il pacchetto, se c'è, è in payloadFile: l'eseguibile non serve più.
+                stream.Dispose();
+                return new SetupPackage(payloadFile == null ? null : PackReader.Open(payloadFile), uninstaller);
             }
             catch
             {
