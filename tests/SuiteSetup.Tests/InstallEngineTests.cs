@@ -1,7 +1,7 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using SuiteSetup.Core.Infrastructure;
 using SuiteSetup.Core.Install;
@@ -109,9 +109,7 @@ namespace SuiteSetup.Tests
             var pack = _t.MakePack("1.0", ["bacnet:1.0"]);
             _t.Engine(pack).Install(_t.Request(InstallScope.CurrentUser, "bacnet"));
             var exe = _t.ProductFile("bacnet");
-            File.Copy("/bin/sleep", exe, true);
-            using var process = Process.Start(new ProcessStartInfo(exe, "60") { UseShellExecute = false })!;
-            Thread.Sleep(300);
+            var process = _t.Start(exe);
 
             var engine = _t.Engine(_t.MakePack("2.0", ["bacnet:2.0"]));
             engine.OnRunningApps = apps => apps.Single().DisplayName == "Master Protocols (BACnet)" ? RunningAppsChoice.Cancel : RunningAppsChoice.Retry;
@@ -123,6 +121,21 @@ namespace SuiteSetup.Tests
             engine.Install(_t.Request(InstallScope.CurrentUser, "bacnet"));
             Assert.True(process.WaitForExit(5000));
             Assert.Equal("bacnet 2.0 BACnetClient.exe", File.ReadAllText(exe));
+        }
+
+        [Fact]
+        public void ShortcutKeepsATargetOutsideTheCodePage()
+        {
+            var dir = Path.Combine(_t.Root, "Łukasz 关");
+            _t.Engine(_t.MakePack("1.0", ["bacnet:1.0"])).Install(_t.Request(InstallScope.CurrentUser, "bacnet") with { Directory = dir });
+
+            // LinkInfo dopo l'intestazione: LocalBasePathUnicode va dall'offset in 0x1C a quello in 0x20.
+            var link = File.ReadAllBytes(_t.StartMenuLink(InstallScope.CurrentUser, "bacnet"));
+            const int info = 0x4C;
+            var start = info + BitConverter.ToInt32(link, info + 0x1C);
+            var end = info + BitConverter.ToInt32(link, info + 0x20);
+            Assert.Equal(Path.Combine(dir, "BACnet Client", "BACnetClient.exe") + "\0", Encoding.Unicode.GetString(link, start, end - start));
+            Assert.Equal(end + 2, info + BitConverter.ToInt32(link, info));
         }
 
         [Fact]

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Microsoft.Win32;
 using SuiteSetup.Core.Infrastructure;
 using SuiteSetup.Core.Install;
@@ -18,6 +20,7 @@ namespace SuiteSetup.Tests
     public sealed class TestSetup : IDisposable
     {
         private readonly List<IDisposable> _open = [];
+        private readonly List<Process> _running = [];
 
         public TestSetup()
         {
@@ -120,10 +123,25 @@ namespace SuiteSetup.Tests
             return key?.GetValue("Path", "", RegistryValueOptions.DoNotExpandEnvironmentNames) as string ?? "";
         }
 
+        /// <summary>Un programma aperto da exe (una copia di sleep); in Dispose si termina se ancora aperto.</summary>
+        public Process Start(string exe)
+        {
+            File.Copy("/bin/sleep", exe, true);
+            var process = Process.Start(new ProcessStartInfo(exe, "60") { UseShellExecute = false })!;
+            _running.Add(process);
+            Thread.Sleep(300);
+            return process;
+        }
+
         public void Dispose()
         {
             foreach (var item in _open)
                 item.Dispose();
+            foreach (var process in _running.Where(p => !p.HasExited))
+            {
+                process.Kill();
+                process.WaitForExit();
+            }
             Registry.CurrentUser.DeleteSubKeyTree(RegistryPath, false);
             Directory.Delete(Root, true);
             Loc.SetLanguage("en");

@@ -91,17 +91,38 @@ namespace SuiteSetup.Tests
             Assert.False(Directory.Exists(userData));
         }
 
-        [Fact]
-        public void RunningUninstallerIsLeftPending()
+        /// <summary>Lanciato da Uninstall.exe, o da una copia elevata mentre il padre Uninstall.exe attende.</summary>
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void RunningUninstallerIsLeftPending(bool parentRunsIt)
         {
             var uninstaller = Path.Combine(_t.Dir, "Uninstall.exe");
-            var engine = Installed(InstallScope.CurrentUser, _t.MakeEnv(process: uninstaller));
+            var engine = Installed(InstallScope.AllUsers, _t.MakeEnv(elevated: parentRunsIt, process: parentRunsIt ? "" : uninstaller));
+            if (parentRunsIt)
+                _t.Start(uninstaller);
 
             var outcome = engine.Uninstall(new UninstallRequest());
 
             Assert.True(outcome.UninstallerPending);
+            Assert.Empty(outcome.Warnings);
             Assert.True(File.Exists(uninstaller));
             Assert.Null(engine.FindInstalled());
+        }
+
+        [Fact]
+        public void CancelForARunningProgramRemovesNothing()
+        {
+            var engine = Installed(InstallScope.CurrentUser);
+            _t.Start(_t.ProductFile("bacnet"));
+            engine.OnRunningApps = _ => RunningAppsChoice.Cancel;
+
+            var error = Assert.Throws<SetupException>(() => engine.Uninstall(new UninstallRequest()));
+
+            Assert.Equal(SetupExitCode.Cancelled, error.Code);
+            Assert.Equal("The uninstallation was cancelled. Nothing was removed.", error.UserMessage);
+            Assert.Equal(["bacnet", "dalriria"], engine.FindInstalled()!.Components.Select(c => c.Id));
+            Assert.True(File.Exists(_t.StartMenuLink(InstallScope.CurrentUser, "dalriria")));
         }
 
         [Fact]

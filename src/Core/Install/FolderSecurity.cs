@@ -33,16 +33,22 @@ namespace SuiteSetup.Core.Install
         {
             var own = Directory.Exists(folder);
             var judged = own ? folder : InstallPaths.NearestExistingFolder(folder);
-            if (judged == null) return null;
+            return judged == null ? null : Check(Directory.GetAccessControl(judged), own, trusted);
+        }
 
-            var rules = Directory.GetAccessControl(judged).GetAccessRules(true, true, typeof(SecurityIdentifier));
+        /// <summary>Come CheckForAllUsers, sulle regole della cartella (own) o di quella da cui erediterebbe.</summary>
+        public static string? Check(FileSystemSecurity security, bool own, SecurityIdentifier? trusted)
+        {
+            var rules = security.GetAccessRules(true, true, typeof(SecurityIdentifier));
             foreach (FileSystemAccessRule rule in rules)
             {
                 if (rule.AccessControlType != AccessControlType.Allow || (rule.FileSystemRights & WriteRights) == 0) continue;
-                // Una regola solo da ereditare non vale per la cartella; una che le sottocartelle non
-                // ereditano non vale per quella nuova.
-                if (own ? (rule.PropagationFlags & PropagationFlags.InheritOnly) != 0
-                        : (rule.InheritanceFlags & InheritanceFlags.ContainerInherit) == 0) continue;
+                // Per una cartella che esiste conta ogni regola, anche solo da ereditare: la ricevono i file
+                // installati. A quella nuova una regola arriva per le sottocartelle o, senza
+                // NoPropagateInherit, per i file che vi si scrivono.
+                if (!own && (rule.InheritanceFlags & InheritanceFlags.ContainerInherit) == 0
+                         && ((rule.InheritanceFlags & InheritanceFlags.ObjectInherit) == 0
+                             || (rule.PropagationFlags & PropagationFlags.NoPropagateInherit) != 0)) continue;
 
                 var sid = (SecurityIdentifier)rule.IdentityReference;
                 if (sid != trusted && System.Array.IndexOf(Trusted, sid) < 0)

@@ -165,7 +165,14 @@ namespace SuiteSetup.Core.Install
             var products = SuiteProducts.Sorted((request.Components ?? installed.Components.Select(c => c.Id)).Where(installed.Has));
             _log.Info($"Disinstallazione di {string.Join(", ", products.Select(p => p.DisplayName))} da {installed.Directory}; dati: {(request.RemoveData ? "cancellati" : "tenuti")}");
 
-            WaitForRunningApps(installed.Directory, products);
+            try
+            {
+                WaitForRunningApps(installed.Directory, products);
+            }
+            catch (OperationCanceledException)
+            {
+                throw Fail(SetupExitCode.Cancelled, Loc.T("uninstall.cancelled"));
+            }
 
             var tally = new Tally();
             for (var i = 0; i < products.Count; i++)
@@ -188,8 +195,10 @@ namespace SuiteSetup.Core.Install
                 _log.Info("Voce del registro tolta");
                 DeleteEmptyFolder(_env.StartMenuFolder(installed.Scope), tally.Warnings);
                 var uninstaller = Path.Combine(installed.Directory, SuiteProducts.UninstallerName);
-                // Il processo in corso è quell'Uninstall.exe: lo cancella SelfDelete dopo l'uscita.
-                pending = InstallPaths.SamePath(_env.CurrentProcessPath, uninstaller);
+                // Il processo in corso, o quello che attende questo elevato, è quell'Uninstall.exe: lo
+                // cancella SelfDelete dopo l'uscita.
+                pending = InstallPaths.SamePath(_env.CurrentProcessPath, uninstaller)
+                          || RunningApps.Find([(uninstaller, SuiteProducts.UninstallerName)]).Count > 0;
                 if (!pending)
                     DeleteFile(uninstaller, tally.Warnings);
                 DeleteEmptyFolder(installed.Directory, tally.Warnings);
