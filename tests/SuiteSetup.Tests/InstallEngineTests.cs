@@ -39,6 +39,7 @@ namespace SuiteSetup.Tests
             Assert.Equal(("5.0", InstallScope.CurrentUser, true, false, "en"),
                 (installed.Version, installed.Scope, installed.StartMenuShortcuts, installed.DesktopShortcuts, installed.Language));
             Assert.True(InstallPaths.SamePath(_t.Dir, installed.Directory));
+            Assert.False(InstallPaths.SamePath(null, installed.Directory));
             Assert.Equal(["bacnet:1.0", "dalriria:2.0"], installed.Components.Select(c => c.Id + ":" + c.Version));
             Assert.Equal(["DalriRia.exe", "dalriria-cli.exe"], installed.Find("dalriria")!.Files);
 

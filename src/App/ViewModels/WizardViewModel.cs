@@ -49,7 +49,7 @@ namespace SuiteSetup.App.ViewModels
         private string _resultTitle;
         private string _resultMessage;
         private bool _resultIsSuccess;
-        private string _warningsText;
+        private string _warningsText = string.Empty;
         private bool _cliNoteVisible;
         private string _cliNoteText;
         private bool _npcapNoteVisible;

@@ -48,7 +48,7 @@ namespace SuiteSetup.Core.Install
         public bool RequireElevationForAllUsers { get; init; } = true;
 
         /// <summary>Lo SID a cui va data la scrittura.</summary>
-        public SecurityIdentifier? TrustedFolderUser => RequireElevationForAllUsers ? null : WindowsIdentity.GetCurrent().User;
+        public SecurityIdentifier? TrustedFolderUser => RequireElevationForAllUsers ? null : CurrentUserSid();
 
         /// <summary>Eseguibile avviato (da riavviare a privilegi alzati).</summary>
         public string CurrentProcessPath { get; init; } =
@@ -63,7 +63,8 @@ namespace SuiteSetup.Core.Install
         private SecurityIdentifier? _currentUser;
 
         /// <summary>
-        /// Runs on the first read of CurrentUser, unless an initializer set it.
+        /// Runs on the first read of CurrentUser, unless an initializer set it, and on every read of
+        /// TrustedFolderUser.
         /// </summary>
         private static SecurityIdentifier? CurrentUserSid()
         {
@@ -86,7 +87,7 @@ namespace SuiteSetup.Core.Install
         };
 
         /// <summary>Tutto il PC: serve Amministratore per scriverci.</summary>
-        public bool NeedsElevation(InstallScope scope) => scope == InstallScope.AllUsers && RequireElevationForAllUsers && !Elevation.IsElevated;
+        public bool NeedsElevation(InstallScope scope) => scope == InstallScope.AllUsers && RequireElevationForAllUsers && !ElevatedProcess;
 
         /// <summary>Spazio libero su una cartella, in byte (null se sconosciuto).</summary>
         public Func<string, long?> FreeSpace { get; init; } = DiskSpace.Available;
@@ -150,7 +151,7 @@ namespace SuiteSetup.Core.Install
         /// <summary>Dove parte la cartella di installazione per quell'ambito.</summary>
         public string DefaultDirectory(InstallScope scope) => scope == InstallScope.CurrentUser
 
-            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "MasterKontact")
+            ? Path.Combine(LocalAppData, "Programs", "MasterKontact")
             : Path.Combine(
                 Environment.GetEnvironmentVariable("ProgramW6432") is { Length: > 0 }
                     ? Environment.GetEnvironmentVariable("ProgramW6432")!

@@ -72,7 +72,7 @@ namespace SuiteSetup.Core.Install
         }
 
         /// <summary>True se i due percorsi indicano la stessa cartella.</summary>
-        public static bool SamePath(string? a, string? b) => string.Equals(Normalize(a), Normalize(b), StringComparison.OrdinalIgnoreCase);
+        public static bool SamePath(string? a, string? b) => a != null && b != null && string.Equals(Normalize(a), Normalize(b), StringComparison.OrdinalIgnoreCase);
 
         /// <summary>La cartella esistente più vicina a path salendo dalle parti.</summary>
         public static string? NearestExistingFolder(string path)
