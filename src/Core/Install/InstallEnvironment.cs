@@ -48,7 +48,7 @@ namespace SuiteSetup.Core.Install
         public bool RequireElevationForAllUsers { get; init; } = true;
 
         /// <summary>Lo SID a cui va data la scrittura.</summary>
-        public SecurityIdentifier? TrustedFolderUser => RequireElevationForAllUsers ? null : CurrentUserSid();
+        public SecurityIdentifier? TrustedFolderUser => RequireElevationForAllUsers ? null : CurrentUser;
 
         /// <summary>Eseguibile avviato (da riavviare a privilegi alzati).</summary>
         public string CurrentProcessPath { get; init; } =
@@ -63,8 +63,7 @@ namespace SuiteSetup.Core.Install
         private SecurityIdentifier? _currentUser;
 
         /// <summary>
-        /// Runs on the first read of CurrentUser, unless an initializer set it, and on every read of
-        /// TrustedFolderUser.
+        /// Runs on the first read of CurrentUser, unless an initializer set it.
         /// </summary>
         private static SecurityIdentifier? CurrentUserSid()
         {
