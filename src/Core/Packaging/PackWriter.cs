@@ -85,7 +85,7 @@ namespace SuiteSetup.Core.Packaging
                 // Layout: magic, format version 1, Int32 manifest length, manifest, manifest hash,
                 // then the block data.
                 writer.Write(PackFormat.Magic);
-                writer.Write((ushort)1);
+                writer.Write(PackFormat.Version);
                 writer.Write(manifest.Length);
                 writer.Write(manifest);
                 writer.Write(PackFormat.Hash(manifest, 0, manifest.Length));
