@@ -159,9 +159,9 @@ public partial class App : Application
         // The package is disposed only after the whole install or uninstall has returned.
         using (package)
         {
-            if (package.Pack is { } pack1)
-                _log.Info($"Pacchetto {pack1.SuiteVersion}: " +
-                          string.Join(", ", pack1.Components.Select(c => $"{c.Id} {c.Version} {c.RelativePath} ({c.Length} byte)")));
+            if (package.Pack is { } pack)
+                _log.Info($"Pacchetto {pack.SuiteVersion}: " +
+                          string.Join(", ", pack.Components.Select(c => $"{c.Id} {c.Version} {c.RelativePath} ({c.Length} byte)")));
 
             var ctx = new SetupContext(cmd, _log, env, package);
 
