@@ -284,7 +284,7 @@ public partial class App : Application
             if (child is null) return SetupExitCode.Cancelled;
             // 64 means the elevated child left the user data to this instance. Any other code is
             // the child's own result, passed through.
-            if (child != 64)
+            if (child != ElevatedUninstall.UserDataLeftCode)
                 return (SetupExitCode)child.Value;
 
             return DeleteUserDataAfterElevation(ctx, installed);
@@ -359,7 +359,7 @@ public partial class App : Application
     private SetupExitCode UninstallResult(SetupCommandLine cmd, InstallOutcome outcome)
     {
         int code = ElevatedUninstall.ExitCode(cmd.Elevated, outcome);
-        if (code == 64)
+        if (code == ElevatedUninstall.UserDataLeftCode)
         {
             _log!.Info("Dati nell'area dell'utente lasciati all'istanza senza diritti: " +
                        string.Join(", ", outcome.UserDataLeftFor.Select(p => p.DisplayName)));

@@ -226,7 +226,7 @@ namespace SuiteSetup.App.ViewModels
                 var built = Loc.F("uninstall.done", string.Join(", ", outcome.Removed.Select(p => p.DisplayName)));
                 // When the exit-code helper returns 64 for this outcome, per-user data folders are
                 // left out of the kept list.
-                var kept = ElevatedUninstall.ExitCode(_ctx.CommandLine.Elevated, outcome) == 64
+                var kept = ElevatedUninstall.ExitCode(_ctx.CommandLine.Elevated, outcome) == ElevatedUninstall.UserDataLeftCode
                     ? outcome.KeptDataFolders
                     : outcome.KeptDataFolders.Concat(outcome.KeptUserDataFolders).ToList();
                 // Kept folders and warnings are appended only when present, each block separated

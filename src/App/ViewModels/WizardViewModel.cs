@@ -761,7 +761,7 @@ namespace SuiteSetup.App.ViewModels
             catch (Exception ex)
             {
                 _ctx.Log.Error("Riavvio con i diritti di amministratore non riuscito", ex);
-                code = 1;
+                code = (int)SetupExitCode.Failed;
             }
 
             IsIndeterminate = false;
