@@ -33,7 +33,7 @@ public partial class App : Application
 
     /// <summary>Versione del programma di installazione (informazionale).</summary>
     public static string SetupVersion =>
-        typeof(App).Assembly.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()
+        typeof(App).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()
             ?.InformationalVersion?.Split('+')[0] ?? "?";
 
     protected override void OnStartup(StartupEventArgs e)

@@ -558,7 +558,7 @@ namespace SuiteSetup.App.ViewModels
             // For a new install, a folder that already holds Uninstall.exe is rejected.
             // Maintenance keeps its existing folder, so this check is skipped there.
             if (error == null && !IsMaintenance
-                && File.Exists(System.IO.Path.Combine(normalized, "Uninstall.exe")))
+                && File.Exists(Path.Combine(normalized, "Uninstall.exe")))
             {
                 ownershipError = Loc.F("err.foreignUninstaller", normalized);
             }
@@ -701,7 +701,7 @@ namespace SuiteSetup.App.ViewModels
 
             var targets = selection.Concat(existing).Distinct()
                 .SelectMany(p => p.RelativePaths.Select(r =>
-                    (Exe: System.IO.Path.Combine(request.Directory, r), App: p.DisplayName)))
+                    (Exe: Path.Combine(request.Directory, r), App: p.DisplayName)))
                 .ToList();
             // Loops until nothing is running or the user cancels. A choice other than Cancel or
             // Close just checks again.
@@ -722,7 +722,7 @@ namespace SuiteSetup.App.ViewModels
                 if (choice == RunningAppsChoice.Close)
                 {
                     await System.Threading.Tasks.Task.Run(() =>
-                        RunningApps.Close(running, System.TimeSpan.FromSeconds(15), _ctx.Log));
+                        RunningApps.Close(running, TimeSpan.FromSeconds(15), _ctx.Log));
                 }
             }
 
